@@ -1,0 +1,8 @@
+namespace BelreVel;
+
+public enum ThemeStyle
+{
+    Natural,
+    Luxury,
+    Neon
+}
