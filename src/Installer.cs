@@ -55,7 +55,7 @@ public static class InstallCore
             progress((int)(95 * written / Math.Max(1, size)), entry.FullName);
         }
         foreach (var file in old?.Files.Keys.ToArray() ?? [])
-            if (!targets.ContainsKey(Inside(root, file))) File.Delete(Inside(root, file));
+            if (Inside(root, file) is var path && !targets.ContainsKey(path)) File.Delete(path);
         File.WriteAllText(ExistingManifest(root), JsonSerializer.Serialize(manifest));
         progress(100, "");
     }
