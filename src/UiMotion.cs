@@ -73,7 +73,7 @@ static class UiMotion
         // already visible trigger or pull it toward the top edge.
         var end = Math.Clamp(start + Math.Max(0, position.Y - viewer.ViewportHeight + 16),
             0, viewer.ScrollableHeight);
-        void Completed(object? c, EventArgs d)
+        void Completed(object? sender, EventArgs e)
         {
             if (!cancelled && valid()) { Cancel(); viewer.ScrollToVerticalOffset(end); }
             else Cancel();
