@@ -249,14 +249,14 @@ public sealed class SetupWindow : Window
         var progressStack=new StackPanel();
         progressPanel.Child=progressStack;
         body.Children.Add(progressPanel);
-        var header2=new DockPanel();
-        progressStack.Children.Add(header2);
+        var progressHeader=new DockPanel();
+        progressStack.Children.Add(progressHeader);
         percent=new TextBlock{Text="0%",FontSize=42,FontWeight=FontWeights.Bold,FlowDirection=FlowDirection.LeftToRight};
         DockPanel.SetDock(percent,Dock.Right);
-        header2.Children.Add(percent);
+        progressHeader.Children.Add(percent);
         phase=new TextBlock{Text=L("PREPARING","آماده‌سازی"),FontSize=15,FontWeight=FontWeights.SemiBold,VerticalAlignment=VerticalAlignment.Center};
         phase.SetResourceReference(TextBlock.ForegroundProperty,"AccentBrush");
-        header2.Children.Add(phase);
+        progressHeader.Children.Add(phase);
         progress=new ProgressTrack{Height=20,Maximum=100,Margin=new Thickness(0,16,0,0)};
         progress.SetResourceReference(ProgressTrack.ForegroundProperty,"AccentBrush");
         progress.SetResourceReference(ProgressTrack.BackgroundProperty,"BadgeBrush");
