@@ -7,7 +7,7 @@ namespace BelreVel;
 public sealed class InstallManifest
 {
     public string Product { get; set; } = "BELREVEL-6c09f657";
-    public string Version { get; set; } = "1.2.10";
+    public string Version { get; set; } = Branding.Release;
     public Dictionary<string, string> Files { get; set; } = new();
 }
 

@@ -345,7 +345,7 @@ public sealed class SetupWindow : Window
     {
         string exe=Path.Combine(path,"Rift CS2 Optimizer.exe");
         using var key=Registry.LocalMachine.CreateSubKey(@"Software\Microsoft\Windows\CurrentVersion\Uninstall\BelreVel");
-        key.SetValue("DisplayName",Branding.Name(false));key.SetValue("DisplayVersion","1.2.10");key.SetValue("Publisher","QuabeNor");key.SetValue("InstallLocation",path);key.SetValue("DisplayIcon",exe);key.SetValue("UninstallString","\""+exe+"\" --uninstall");
+        key.SetValue("DisplayName",Branding.Name(false));key.SetValue("DisplayVersion",Branding.Release);key.SetValue("Publisher","QuabeNor");key.SetValue("InstallLocation",path);key.SetValue("DisplayIcon",exe);key.SetValue("UninstallString","\""+exe+"\" --uninstall");
         key.SetValue("NoModify",1);key.SetValue("NoRepair",1);
         using (var profile=Registry.LocalMachine.CreateSubKey(@"Software\Classes\BelreVel.PlayerProfile"))
         {
